@@ -79,3 +79,12 @@ public sealed class IntegritySettings
     [JsonPropertyName("showRepairWhenFilesMismatch")]
     public bool ShowRepairWhenFilesMismatch { get; set; } = true;
 }
+
+public sealed class SocialLink
+{
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = "";
+}

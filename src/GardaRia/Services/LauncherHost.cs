@@ -352,13 +352,13 @@ public sealed class LauncherHost
             }));
 
         var (filesChanged, cdnBase) = await _patch.DownloadUpdatesAsync(
-            outputDir: clientRoot,
-            cdnUrls: server.CdnUrls,
+            clientRoot: clientRoot,
+            bases: server.CdnUrls,
             manifestKey: _bootstrap.ManifestKey,
-            verifyIntegrity: repair,
-            preferredBase: Pref(server.Id),
+            repair: repair,
+            preferred: Pref(server.Id),
             progress: progress,
-            cancellationToken: _downloadCts.Token);
+            ct: _downloadCts.Token);
 
         if (!string.IsNullOrEmpty(cdnBase))
             _preferredCdn[server.Id] = cdnBase;

@@ -38,12 +38,18 @@ public sealed class PatchEngine
         File.WriteAllText(LocalVersionPath(clientRoot), version, Encoding.UTF8);
     }
 
-    public static bool ExecutableExists(string clientRoot, string executable)
+    public static bool ExecutableExists(string clientRoot, string executable) =>
+        FindExecutable(clientRoot, executable) != null;
+
+    /// <summary>The client executable: the path as given, else system/&lt;file name&gt;; null when neither exists.</summary>
+    public static string? FindExecutable(string clientRoot, string executable)
     {
         var rel = (executable ?? "system/L2.exe").Replace('\\', '/');
-        if (File.Exists(Path.Combine(clientRoot, rel.Replace('/', Path.DirectorySeparatorChar))))
-            return true;
-        return File.Exists(Path.Combine(clientRoot, "system", Path.GetFileName(rel)));
+        var given = Path.Combine(clientRoot, rel.Replace('/', Path.DirectorySeparatorChar));
+        if (File.Exists(given))
+            return given;
+        var inSystem = Path.Combine(clientRoot, "system", Path.GetFileName(rel));
+        return File.Exists(inSystem) ? inSystem : null;
     }
 
     public static bool IsClientInstalled(string clientRoot, string executable) =>

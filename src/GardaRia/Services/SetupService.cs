@@ -62,7 +62,7 @@ public sealed class SetupService
             "Launcher files missing from installer. Rebuild the setup package.");
     }
 
-    public SetupInfo GetSetupInfo(string targetDir)
+    public SetupInfo GetSetupInfo(string? targetDir = null)
     {
         targetDir = string.IsNullOrWhiteSpace(targetDir) ? DefaultInstallRoot : targetDir.Trim();
 

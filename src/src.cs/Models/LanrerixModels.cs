@@ -42,6 +42,36 @@ public sealed class BootstrapEnvironment
     public List<GameServer> Games { get; set; } = new();
 }
 
+public sealed class GameServer
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("title")]
+    public string DisplayTitle { get; set; } = "";
+
+    [JsonPropertyName("subtitle")]
+    public string Subtitle { get; set; } = "";
+
+    [JsonPropertyName("chronicle")]
+    public string Chronicle { get; set; } = "";
+
+    [JsonPropertyName("image")]
+    public string Image { get; set; } = "";
+
+    [JsonPropertyName("comingSoon")]
+    public bool ComingSoon { get; set; }
+
+    [JsonPropertyName("executable")]
+    public string Executable { get; set; } = "system/L2.exe";
+
+    [JsonPropertyName("cdnUrls")]
+    public List<string> CdnUrls { get; set; } = new();
+}
+
 public sealed class ManifestEntry
 {
     public string Path { get; set; } = "";
