@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using GardaRia.Models;
 using GardaRia.Services;
@@ -49,6 +50,15 @@ public sealed class PatchTests
         var (count, _) = await launcher.InstallAsync(clientRoot, repair: true);
         Assert.Equal(1, count);
         Assert.Equal(original, File.ReadAllBytes(file));
+
+        // The page's verifyQuick: with no startup check, an installed client is still reported installed.
+        launcher.Bootstrap.SetClientRoot(launcher.Server, clientRoot);
+        launcher.Bootstrap.Current!.Config.Integrity.CheckOnStartup = "none";
+        var host = new LauncherHost(launcher.Bootstrap, launcher.Patch, launcher.Launch, new SelfUpdateService(launcher.Bootstrap));
+        var verifyQuick = typeof(LauncherHost).GetMethod("VerifyQuickAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        using var message = JsonDocument.Parse(JsonSerializer.Serialize(new { serverId = launcher.Server.Id }));
+        var answer = await (Task<object?>)verifyQuick.Invoke(host, [message.RootElement])!;
+        Assert.False(JsonSerializer.SerializeToElement(answer).GetProperty("notInstalled").GetBoolean());
     }
 
     [Fact]

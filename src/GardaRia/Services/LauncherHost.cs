@@ -311,7 +311,7 @@ public sealed class LauncherHost
 
         var integrity = _bootstrap.Current?.Config.Integrity ?? new IntegritySettings();
         if (string.Equals(integrity.CheckOnStartup, "none", StringComparison.OrdinalIgnoreCase))
-            return new { notInstalled = true, needsUpdate = false, needsRepair = false };
+            return new { notInstalled = false, needsUpdate = false, needsRepair = false };
 
         var result = await _patch.VerifyQuickAsync(
             clientRoot,

@@ -40,7 +40,7 @@ public sealed class SelfUpdateService
         var info = _pending ?? await mgr.CheckForUpdatesAsync()
             ?? throw new InvalidOperationException("No launcher update available");
         await mgr.DownloadUpdatesAsync(info);
-        _pending = info;
+        _pending = _downloaded = info;
         return info.TargetFullRelease?.Version?.ToString();
     }
 
@@ -49,7 +49,7 @@ public sealed class SelfUpdateService
         var mgr = CreateManager() ?? throw new InvalidOperationException("No self-update URL configured");
         var info = _pending ?? await mgr.CheckForUpdatesAsync()
             ?? throw new InvalidOperationException("No launcher update available");
-        if (_pending == null)
+        if (_downloaded != info)
             await mgr.DownloadUpdatesAsync(info);
         mgr.ApplyUpdatesAndRestart(info);
     }
@@ -82,4 +82,5 @@ public sealed class SelfUpdateService
     }
 
     private UpdateInfo? _pending;
+    private UpdateInfo? _downloaded;
 }
