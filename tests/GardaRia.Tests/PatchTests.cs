@@ -51,7 +51,7 @@ public sealed class PatchTests
         Assert.Equal(1, count);
         Assert.Equal(original, File.ReadAllBytes(file));
 
-        // The page's verifyQuick: with no startup check, an installed client is still reported installed.
+        // LauncherHost's verifyQuick command: with no startup check, an installed client is still reported installed.
         launcher.Bootstrap.SetClientRoot(launcher.Server, clientRoot);
         launcher.Bootstrap.Current!.Config.Integrity.CheckOnStartup = "none";
         var host = new LauncherHost(launcher.Bootstrap, launcher.Patch, launcher.Launch, new SelfUpdateService(launcher.Bootstrap));
