@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Windows;
 using Microsoft.Win32;
-using GardaRia.Services;
 
 namespace GardaRia.Services;
 
