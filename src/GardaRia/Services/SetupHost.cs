@@ -49,9 +49,9 @@ public sealed class SetupHost
                     requiredMb = _setup.GetSetupInfo().RequiredMb,
                 },
                 "runSetupInstall" => _setup.RunInstall(
-                    root.TryGetProperty("targetDir", out var td2) ? td2.GetString() ?? "" : "",
-                    !root.TryGetProperty("desktopShortcut", out var d1) || d1.ValueKind != JsonValueKind.False,
-                    !root.TryGetProperty("startMenuShortcut", out var d2) || d2.ValueKind != JsonValueKind.False),
+                    root.TryGetProperty("targetDir", out var td) ? td.GetString() ?? "" : "",
+                    !root.TryGetProperty("desktopShortcut", out var desktop) || desktop.ValueKind != JsonValueKind.False,
+                    !root.TryGetProperty("startMenuShortcut", out var startMenu) || startMenu.ValueKind != JsonValueKind.False),
                 "openExternal" => OpenExternal(root.TryGetProperty("url", out var u) ? u.GetString() : null),
                 "minimize" => Minimize(),
                 "close" => Close(),
